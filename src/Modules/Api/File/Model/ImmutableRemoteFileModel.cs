@@ -57,6 +57,15 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model
 			LastUpdatedUTC = activeVersion.TimeCreated;
 		}
 
+		/// <summary>Builds a file from a browse reply; its path and ancestors come from the breadcrumbs.</summary>
+		public ImmutableRemoteFileModel(BrowseFileResponseModel browseFileResponse, bool syncValid)
+			: this(browseFileResponse.File,
+				browseFileResponse.Breadcrumbs.GetPath(browseFileResponse.File.Name).ToImmutableArray(),
+				browseFileResponse.Breadcrumbs.Select(b => b.Id).ToImmutableHashSet(),
+				browseFileResponse.Breadcrumbs.GetParentId(),
+				syncValid)
+		{ }
+
 		public ImmutableRemoteFileModel(FinishUploadResponseModel finishUploadResponse, bool syncValid)
 		{
 			Id = finishUploadResponse.FileId;

@@ -4,6 +4,7 @@ using System;
 using Lorvotia.Client.DesktopSync.Core.Modules.SyncState.Model;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.File;
+using Lorvotia.Client.DesktopSync.Core.Modules.FileSystem;
 using System.Collections.Generic;
 using NLog;
 using Lorvotia.Client.DesktopSync.Core.Modules.SyncState;

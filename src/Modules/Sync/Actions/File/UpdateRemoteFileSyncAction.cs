@@ -109,7 +109,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
             this._syncState.Local_Id = this._localFile.Id;
             this._syncState.Local_SyncTimeUtc = this._localFile.LastUpdatedUTC;
             this._syncState.Remote_FileId = response.FileId;
-            this._syncState.Remote_SyncTimeUtc = (DateTime)response.CreationDate;
+            this._syncState.Remote_SyncTimeUtc = (uint)response.CreationDate;
             this._syncState.Remote_FileVersionId = response.FileVersionId;
 
             _logger.Debug($"End {this}");

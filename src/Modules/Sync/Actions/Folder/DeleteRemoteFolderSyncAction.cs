@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using Lorvotia.Client.DesktopSync.Core.Modules.SyncState.Model;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.File;
+using Lorvotia.Client.DesktopSync.Core.Modules.FileSystem;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model;
 using Lorvotia.Client.DesktopSync.Core.Configuration;
 using Microsoft.Extensions.Options;
