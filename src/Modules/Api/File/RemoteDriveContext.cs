@@ -94,7 +94,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
             return Change(builder =>
             {
                 builder.FilesById.TryGetValue(newItem.Id, out IRemoteFileModel cached);
-                UpdateEntityCount(cached == null ? (Guid?)null : GetParentFolderId(cached, builder), GetParentFolderId(newItem, builder), builder);
+                UpdateEntityCount(cached?.ParentFolderId, newItem.ParentFolderId, builder);
                 builder.FilesById[newItem.Id] = newItem;
             });
         }
@@ -290,7 +290,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
                 if (builder.FilesById.TryGetValue(id, out IRemoteFileModel cached) && cached.Created <= created)
                 {
                     builder.FilesById.Remove(id);
-                    UpdateEntityCount(GetParentFolderId(cached, builder), -1, builder);
+                    UpdateEntityCount(cached.ParentFolderId, -1, builder);
                 }
             });
         }
@@ -305,19 +305,6 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
                     UpdateEntityCount(cached.ParentFolderId, -1, builder);
                 }
             });
-        }
-
-        /// <summary>
-        /// A file made by an upload carries no parent id; its parent is the folder at its path.
-        /// </summary>
-        private Guid GetParentFolderId(IRemoteFileModel file, RemoteDriveSnapshot.Builder builder)
-        {
-            if (file.ParentFolderId != Guid.Empty)
-            {
-                return file.ParentFolderId;
-            }
-            var parentPath = file.Path.RemoveAt(file.Path.Length - 1);
-            return builder.FoldersById.Values.FirstOrDefault(f => f.Path.SequenceEqual(parentPath))?.Id ?? DriveId;
         }
 
         private void UpdateEntityCount(Guid? oldParentFolderId, Guid newParentFolderId, RemoteDriveSnapshot.Builder builder)

@@ -42,8 +42,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model
 			FolderIds = folderIds;
 			Created = browseFileModel.Created;
 			Path = path;
-			// PathHash is computed once here; it always matches Path on this path only, as the
-			// upload constructor never sets it and leaves it 0.
+			// PathHash is computed once here, as in the upload constructor.
 			PathHash = path.GetValuesHash();
 			SyncValid = syncValid;
 			ParentFolderId = parentFolderId;
@@ -81,12 +80,14 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model
 				.Select(p => p.Name)
 				.Concat(new[] {finishUploadResponse.FileName})
 				.ToImmutableArray();
+			PathHash = Path.GetValuesHash();
 			// Unlike Path, FolderIds keeps every folder of the upload path, including the first
 			// one skipped above.
 			FolderIds = ((IEnumerable<UploadFolderModel>)finishUploadResponse.Path)
 				.Select(p => p.Id)
 				.ToImmutableHashSet();
-			// ParentFolderId is not set on this path and stays Guid.Empty.
+			// The last folder of the upload path is the file's parent.
+			ParentFolderId = finishUploadResponse.Path.Last().Id;
 			SyncValid = syncValid;
 		}
 
