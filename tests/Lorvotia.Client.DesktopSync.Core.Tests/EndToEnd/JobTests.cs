@@ -156,7 +156,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Tests.EndToEnd
                     File.WriteAllText(a.PathOf("restart/kept.txt"), "kept");
                     File.WriteAllText(a.PathOf("restart/gone.txt"), "gone");
                     Client.WaitFor(() => a.FileState("restart/kept.txt") != null && a.FileState("restart/gone.txt") != null, "the uploads");
-                    Client.WaitFor(() => b.Downloaded("restart/kept.txt") && b.Downloaded("restart/gone.txt"), "the downloads");
+                    Client.WaitFor(() => b.Downloaded("restart/kept.txt") && b.Downloaded("restart/gone.txt") && a.Idle(), "the downloads");
                     Assert.Equal(0, a.Close());
                 }
 
