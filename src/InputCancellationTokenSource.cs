@@ -6,7 +6,8 @@ using System.Threading.Tasks;
 namespace Lorvotia.Client.DesktopSync.Core
 {
     /// <summary>
-    /// Cancels itself once a line reading "close", in any letter case, arrives on the given stream.
+    /// Cancels itself once a line reading "close", in any letter case, arrives on the given stream,
+    /// or the stream ends.
     /// </summary>
     public class InputCancellationTokenSource : CancellationTokenSource
     {
@@ -23,10 +24,10 @@ namespace Lorvotia.Client.DesktopSync.Core
             using (StreamReader sr = new StreamReader(inputStream))
             {
                 string text = "";
-                while (!text.Equals("close", StringComparison.OrdinalIgnoreCase))
+                // ReadLine returns null at end of stream; input that ends without "close" cancels
+                // the source as well, since no "close" can follow.
+                while (text != null && !text.Equals("close", StringComparison.OrdinalIgnoreCase))
                 {
-                    // ReadLine returns null at end of stream, and Equals on null then throws, so
-                    // the source is never cancelled if input ends without "close".
                     text = sr.ReadLine();
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Lorvotia.Client.DesktopSync.Core.Modules.FileSystem;
 using Xunit;
 
@@ -55,6 +56,14 @@ namespace Lorvotia.Client.DesktopSync.Core.Tests
             File.WriteAllText(fullName, "");
 
             Assert.Equal(expected, _module.IsHiddenOrTemporary(_module.GetFileInfo(fullName)));
+        }
+
+        [Fact]
+        public async Task AFileGoneMeanwhile_EndsTheWaitForItsLock()
+        {
+            var gone = Path.Combine(_root, "gone.txt");
+
+            await Assert.ThrowsAsync<FileNotFoundException>(() => _module.SetLastWriteTimeUtc(gone, DateTime.UtcNow).WaitAsync(TimeSpan.FromSeconds(10)));
         }
     }
 }

@@ -315,15 +315,16 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
                     if(cancellationToken.IsCancellationRequested){
                         throw new TaskCanceledException();
                     }
-                    // Retries with no delay until the file opens for read and write under
-                    // FileShare.ReadWrite; any IOException, including a missing file, loops again,
-                    // so only cancellation ends the wait without success.
+                    // Retries every 100 ms until the file opens for read and write under
+                    // FileShare.ReadWrite. A missing file ends the wait with its exception, so only
+                    // a file that exists but stays locked is waited for.
                     try{
                         using(var stream = File.Open(fullName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)){
                             stream.Close();		
                             break;
                         }
-                    } catch(IOException){
+                    } catch(IOException) when(File.Exists(fullName)){
+                        Thread.Sleep(100);
                         continue;
                     }
                 }

@@ -30,7 +30,6 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
         private string _rootPath;
         private bool _watcherEnabled = true;
         private SemaphoreSlim _snapshotSemaphore = new SemaphoreSlim(1, 1);
-        private SemaphoreSlim _updateSemaphore = new SemaphoreSlim(1, 1);
 
         public FileSystemContext(IFileSystemModule fileSystemModule, ILocalFileSystemWatcherFactory localFileSystemWatcherFactory, IOptions<SyncOptions> syncOptions)
         {
@@ -55,6 +54,10 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
 
                     if (_watcherEnabled)
                     {
+                        // A walk that threw left its watcher and token source behind; they are
+                        // disposed before new ones replace them.
+                        _watcher?.Dispose();
+                        _watcherCTS?.Dispose();
                         _watcherCTS = new CancellationTokenSource();
                         // The watcher starts before the tree walk so that changes made during the
                         // walk are queued and replayed afterwards.
@@ -144,7 +147,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
 
         /// <summary>
         /// Runs on a background task until either token is cancelled or an error occurs; every exit
-        /// path resets the snapshot so the next Snapshot call rebuilds it.
+        /// path not caused by a reset resets the snapshot so the next Snapshot call rebuilds it.
         /// </summary>
         private void HandleEvents(CancellationToken outsideCancellationToken, CancellationToken receiveCancellationToken)
         {
@@ -181,7 +184,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
                 }
                 finally
                 {
-                    ResetSnapshot();
+                    // A cancelled receive token means a reset already ended this loop, and a
+                    // snapshot built since must not be reset again.
+                    if (!receiveCancellationToken.IsCancellationRequested)
+                    {
+                        ResetSnapshot();
+                    }
                 }
             });
         }
@@ -234,18 +242,24 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
 
         public async Task Update(string fullName, CancellationToken cancellationToken = default (CancellationToken))
         {
-            // Serialises updates so two builders never start from the same snapshot and overwrite
-            // each other's change.
-            await _updateSemaphore.WaitAsync().ConfigureAwait(false);
+            // Shares the lock of Snapshot and ResetSnapshot, so two builders never start from the
+            // same snapshot and no update patches a snapshot that is being reset or rebuilt.
+            await _snapshotSemaphore.WaitAsync().ConfigureAwait(false);
             try
             {
+                // After a reset there is nothing to patch; the next Snapshot call rebuilds from disk.
+                if (_snapshot == null)
+                {
+                    return;
+                }
+
                 var builder = _snapshot.ToBuilder();
-                UpdateFileSystemEntry(fullName, builder, CancellationToken.None);
+                UpdateFileSystemEntry(fullName, builder, cancellationToken);
                 _snapshot = builder.ToImmutable();
             }
             finally
             {
-                _updateSemaphore.Release();
+                _snapshotSemaphore.Release();
             }
         }
 

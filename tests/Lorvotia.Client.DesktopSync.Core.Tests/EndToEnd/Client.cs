@@ -129,6 +129,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Tests.EndToEnd
             return WaitForExit();
         }
 
+        public int EndInput()
+        {
+            _process.StandardInput.Close();
+            return WaitForExit();
+        }
+
         public FileSyncStateModel FileState(string relativePath)
         {
             using (var context = new SyncStateContextFactory().Create(Folder, StandIns.DriveId))

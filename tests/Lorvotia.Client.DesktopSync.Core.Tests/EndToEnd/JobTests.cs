@@ -24,6 +24,13 @@ namespace Lorvotia.Client.DesktopSync.Core.Tests.EndToEnd
                 Assert.Equal(0, client.Close());
                 Assert.Contains("end with 0", client.Log);
             }
+
+            // Input that ends without "close" ends the run as well.
+            using (var client = new Client().Start())
+            {
+                Client.WaitFor(() => Directory.Exists(client.PathOf($".{StandIns.DriveId}_db")), "a sync round");
+                Assert.Equal(0, client.EndInput());
+            }
         }
 
         [Fact]

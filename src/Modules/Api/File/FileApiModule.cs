@@ -134,9 +134,18 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
         {
             _logger.Trace($"{nameof(Subscribe)}. {nameof(driveId)}:{driveId}, {nameof(events)}:{events}");
             var webSocket = new ClientWebSocket();
-            var url = await _apiModule.AppendQueryToken( new Uri(_apiModule.GetUrl(GetPath("subscription"), "wss")), cancellationToken);
-            await webSocket.ConnectAsync(url, cancellationToken);
-            return webSocket;
+            try
+            {
+                var url = await _apiModule.AppendQueryToken( new Uri(_apiModule.GetUrl(GetPath("subscription"), "wss")), cancellationToken);
+                await webSocket.ConnectAsync(url, cancellationToken);
+                return webSocket;
+            }
+            catch
+            {
+                // A socket that never connected is not handed out, so it is disposed here.
+                webSocket.Dispose();
+                throw;
+            }
         }
 
         /// <summary>

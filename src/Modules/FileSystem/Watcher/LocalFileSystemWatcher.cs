@@ -14,6 +14,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Watcher
     {
         private static Logger _logger = LogManager.GetCurrentClassLogger();
         private FileSystemWatcher _fileSystemWatcher;
+        private CancellationTokenRegistration _cancellationRegistration;
         private readonly BlockingCollection<IFileSystemEvent> _eventBlockingCollection;
         private readonly ConcurrentQueue<IFileSystemEvent> _eventQueue;
         public event Action<ErrorEventArgs> OnError;
@@ -30,6 +31,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Watcher
         {
             try
             {
+                _cancellationRegistration.Dispose();
                 _fileSystemWatcher?.Dispose();
                 _eventBlockingCollection?.Dispose();
             }
@@ -62,6 +64,8 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Watcher
             // Subdirectories are watched too, so one watcher covers the whole sync tree.
             _fileSystemWatcher.IncludeSubdirectories = true;
             _fileSystemWatcher.EnableRaisingEvents = true;
+            // The token ends watching: once it is cancelled, the watcher raises no more events.
+            _cancellationRegistration = cancellationToken.Register(() => _fileSystemWatcher.EnableRaisingEvents = false);
         }
 
         public IFileSystemEvent Take(CancellationToken cancellationToken)

@@ -48,7 +48,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
             _syncState = syncState;
         }
 
-        public Task ProcessAsync(ISyncStateContext syncStateContext, IRemoteDriveContext remoteDriveContext, IFileSystemContext fileSystemContext, CancellationToken cancellationToken)
+        public async Task ProcessAsync(ISyncStateContext syncStateContext, IRemoteDriveContext remoteDriveContext, IFileSystemContext fileSystemContext, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             _logger.Info($"Begin {this}");
@@ -65,16 +65,13 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
             if (!_fileSystemModule.TryDeleteFile(_localFile.FullName))
             {
                 _logger.Info($"End {this}");
-                return Task.CompletedTask;
+                return;
             }
 
             syncStateContext.Remove(_syncState);
-            // This call returns a task that is not awaited here.
-            fileSystemContext.Update(_localFile.FullName);
+            await fileSystemContext.Update(_localFile.FullName);
 
             _logger.Debug($"End {this}");
-
-            return Task.CompletedTask;
         }
 
         public override string ToString()
