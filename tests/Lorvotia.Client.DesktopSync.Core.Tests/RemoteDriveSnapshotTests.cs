@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model;
+using Lorvotia.Client.DesktopSync.Core.Modules.Api.Transfer.Model;
 using Xunit;
 
 namespace Lorvotia.Client.DesktopSync.Core.Tests
@@ -19,6 +21,23 @@ namespace Lorvotia.Client.DesktopSync.Core.Tests
             var equalPaths = snapshot.Files.Where(f => f.Path.Last() == "x").ToList();
 
             Assert.Equal(new[] { equalPaths[1].Id }, snapshot.GetPathDuplicates());
+        }
+
+        [Fact]
+        public void GetPathDuplicates_FlagsNoneOfUploadsWithDistinctPaths()
+        {
+            var builder = RemoteDriveSnapshot.EmptyBuilder();
+            foreach (var name in new[] { "x", "y" })
+            {
+                var file = new ImmutableRemoteFileModel(new FinishUploadResponseModel
+                {
+                    FileId = Guid.NewGuid(), FileVersionId = Guid.NewGuid(), CreationDate = 1, FileName = name,
+                    Path = new[] { new UploadFolderModel { Id = Make.DriveId, Name = "" } }
+                }, true);
+                builder.FilesById[file.Id] = file;
+            }
+
+            Assert.Empty(builder.ToImmutable().GetPathDuplicates());
         }
 
         [Fact]
