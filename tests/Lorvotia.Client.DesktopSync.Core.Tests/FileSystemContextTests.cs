@@ -104,9 +104,17 @@ namespace Lorvotia.Client.DesktopSync.Core.Tests
                 throw new OperationCanceledException();
             }
 
-            public bool TryPeek(out IFileSystemEvent fileSystemEvent) => (fileSystemEvent = null) != null;
+            public bool TryPeek(out IFileSystemEvent fileSystemEvent)
+            {
+                fileSystemEvent = null;
+                return false;
+            }
 
-            public bool TryTake(out IFileSystemEvent fileSystemEvent) => (fileSystemEvent = null) != null;
+            public bool TryTake(out IFileSystemEvent fileSystemEvent)
+            {
+                fileSystemEvent = null;
+                return false;
+            }
 
             public void Dispose() => Disposed = true;
         }
