@@ -40,16 +40,16 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync
         public SyncModule(IFileApiModule fileApiModule,
             IS3Module s3Module,
             ISyncStateContextFactory syncStateContextFactory,
-            ISyncActionSourceFactory syncActionFactory,
+            ISyncActionSourceFactory syncActionSourceFactory,
             IFileSystemModule fileSystemModule,
-            IPathSanitizerModule pathHelper,
+            IPathSanitizerModule pathSanitizerModule,
             ITransferModule transferModule,
             IOptions<SyncOptions> syncOptions)
         {
-            _syncActionSourceFactory = syncActionFactory;
+            _syncActionSourceFactory = syncActionSourceFactory;
             _s3Module = s3Module;
             _syncOptions = syncOptions;
-            _pathSanitizerModule = pathHelper;
+            _pathSanitizerModule = pathSanitizerModule;
 
             _fileSystemModule = fileSystemModule;
 

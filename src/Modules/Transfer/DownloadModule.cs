@@ -24,7 +24,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly IFileSystemModule _fileSystemModule;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
         private readonly ITransferApiModule _transferApiModule;
         private readonly IS3Module _s3Module;
         private readonly IFileChangedCancellationTokenSourceFactory _fileChangedCancellationTokenSourceFactory;
@@ -33,7 +33,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
         
         public DownloadModule(
             IFileSystemModule fileSystemModule, 
-            IPathSanitizerModule pathHelperModule,
+            IPathSanitizerModule pathSanitizerModule,
             IFileChangedCancellationTokenSourceFactory fileChangedCancellationTokenSourceFactory,
             ITransferApiModule transferApiModule, 
             IS3Module s3Module,
@@ -43,7 +43,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
             _transferApiModule = transferApiModule;
             _s3Module = s3Module;
             _fileSystemModule = fileSystemModule;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
             _fileChangedCancellationTokenSourceFactory = fileChangedCancellationTokenSourceFactory;
             _syncOptions = syncOptions;
         }
@@ -54,12 +54,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
         /// </summary>
         public async Task Download(DownloadQueueModel download, CancellationToken cancellationToken)
         {
-            String tempPath = _pathHelperModule.GetNewTempPath();
+            String tempPath = _pathSanitizerModule.GetNewTempPath();
             _logger.Info($"Begin {nameof(Download)} {download}");
 
             try
             {
-                PathModel path = _pathHelperModule.GetPath(download.Remote);
+                PathModel path = _pathSanitizerModule.GetPath(download.Remote);
 
                 // The file watcher token cancels the transfer when the local target changes during
                 // the download.

@@ -21,7 +21,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly IFileSystemModule _fileSystemModule;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
         private readonly ITransferApiModule _transferApiModule;
         private readonly IS3Module _s3Module;
         private readonly IFileChangedCancellationTokenSourceFactory _fileChangedCancellationTokenSourceFactory;
@@ -29,7 +29,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
 
         public UploadModule(
             IFileSystemModule fileSystemModule,
-            IPathSanitizerModule pathHelperModule,
+            IPathSanitizerModule pathSanitizerModule,
             IFileChangedCancellationTokenSourceFactory fileChangedCancellationTokenSourceFactory,
             ITransferApiModule transferApiModule,
             IS3Module s3Module,
@@ -39,7 +39,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
             _transferApiModule = transferApiModule;
             _s3Module = s3Module;
             _fileSystemModule = fileSystemModule;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
             _fileChangedCancellationTokenSourceFactory = fileChangedCancellationTokenSourceFactory;
             _syncOptions = syncOptions;
         }
@@ -55,7 +55,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
 
             try
             {
-                PathModel path = _pathHelperModule.GetPath(upload.Local);
+                PathModel path = _pathSanitizerModule.GetPath(upload.Local);
 
                 // The file watcher token cancels the transfer when the local file changes during
                 // the upload.

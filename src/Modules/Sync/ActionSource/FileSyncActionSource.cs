@@ -16,16 +16,16 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.ActionSource
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly ISyncActionFactory _syncActionFactory;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         public ILocalFileModel Local { get; set; }
         public IRemoteFileModel Remote { get; set; }
         public FileSyncStateModel SyncState { get; set; }
 
-        public FileSyncActionSource(ISyncActionFactory syncActionFactory, IPathSanitizerModule pathHelperModule)
+        public FileSyncActionSource(ISyncActionFactory syncActionFactory, IPathSanitizerModule pathSanitizerModule)
         {
             _syncActionFactory = syncActionFactory;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
         }
 
         /// <summary>
@@ -172,8 +172,8 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.ActionSource
 
             // A side whose name no longer matches the stored name has been moved or renamed since
             // the last sync.
-            bool nameNotEqualLocal = !_pathHelperModule.IsEqual(Local, SyncState.Name);
-            bool nameNotEqualRemote = !_pathHelperModule.IsEqual(Remote, SyncState.Name);
+            bool nameNotEqualLocal = !_pathSanitizerModule.IsEqual(Local, SyncState.Name);
+            bool nameNotEqualRemote = !_pathSanitizerModule.IsEqual(Remote, SyncState.Name);
 
             // Both sides were renamed: an invalid side takes the other's name, otherwise the side
             // with the newer timestamp wins.

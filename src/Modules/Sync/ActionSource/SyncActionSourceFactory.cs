@@ -9,13 +9,13 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.ActionSource
     public class SyncActionSourceFactory : ISyncActionSourceFactory
     {
         private readonly ISyncActionFactory _syncActionFactory;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         public SyncActionSourceFactory(ISyncActionFactory syncActionFactory,
-            IPathSanitizerModule pathHelperModule)
+            IPathSanitizerModule pathSanitizerModule)
         {
             _syncActionFactory = syncActionFactory;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.ActionSource
         public IFileSyncActionSource CreateFileSyncAction(ILocalFileModel local = null,
             IRemoteFileModel remote = null, FileSyncStateModel syncState = null)
         {
-            return new FileSyncActionSource(_syncActionFactory, _pathHelperModule) { Local = local, Remote = remote, SyncState = syncState };
+            return new FileSyncActionSource(_syncActionFactory, _pathSanitizerModule) { Local = local, Remote = remote, SyncState = syncState };
         }
 
         public IFolderSyncActionSource CreateFolderSyncAction(ILocalFolderModel local = null,

@@ -21,21 +21,21 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions
     public class SyncActionFactory : ISyncActionFactory
     {
         private readonly IFileSystemModule _fileSystemModule;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
         private readonly IFileChangedCancellationTokenSourceFactory _fileChangedCancellationTokenSourceFactory;
         private readonly IFileApiModule _fileApiModule;
         private readonly ITransferModule _transferModule;
         private readonly ITransferApiModule _transferApiModule;
         private readonly IOptions<SyncOptions> _syncOptions;
 
-        public SyncActionFactory(IFileSystemModule fileSystemModule, IPathSanitizerModule pathHelperModule,
+        public SyncActionFactory(IFileSystemModule fileSystemModule, IPathSanitizerModule pathSanitizerModule,
             IFileChangedCancellationTokenSourceFactory fileChangedCancellationTokenSourceFactory,
             IFileApiModule fileApiModule,
             ITransferModule transferModule,
             ITransferApiModule transferApiModule, IOptions<SyncOptions> syncOptions)
         {
             _fileSystemModule = fileSystemModule;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
             _fileChangedCancellationTokenSourceFactory = fileChangedCancellationTokenSourceFactory;
             _fileApiModule = fileApiModule;
             _transferModule = transferModule;
@@ -55,23 +55,23 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions
 
         public ISyncAction MoveLocalFileSyncAction(ILocalFileModel localFile, IRemoteFileModel remoteFile, FileSyncStateModel syncState)
         {
-            return new MoveLocalFileSyncAction(_fileSystemModule, _pathHelperModule, localFile, remoteFile, syncState);
+            return new MoveLocalFileSyncAction(_fileSystemModule, _pathSanitizerModule, localFile, remoteFile, syncState);
         }
 
         public ISyncAction MoveRemoteFileSyncAction(ILocalFileModel localFile, IRemoteFileModel remoteFile, FileSyncStateModel syncState)
         {
-            return new MoveRemoteFileSyncAction(_fileApiModule, _pathHelperModule, _syncOptions, localFile, remoteFile, syncState);
+            return new MoveRemoteFileSyncAction(_fileApiModule, _pathSanitizerModule, _syncOptions, localFile, remoteFile, syncState);
         }
 
         public ISyncAction CreateLocalFileSyncAction(IRemoteFileModel remoteFile)
         {
-            return new CreateLocalFileSyncAction(_fileSystemModule, _pathHelperModule, _transferModule, remoteFile);
+            return new CreateLocalFileSyncAction(_fileSystemModule, _pathSanitizerModule, _transferModule, remoteFile);
         }
 
         public ISyncAction UpdateLocalFileSyncAction(ILocalFileModel localFile, IRemoteFileModel remoteFile,
             FileSyncStateModel syncState)
         {
-            return new UpdateLocalFileSyncAction(_pathHelperModule, _transferModule, _fileSystemModule, remoteFile, localFile, syncState);
+            return new UpdateLocalFileSyncAction(_pathSanitizerModule, _transferModule, _fileSystemModule, remoteFile, localFile, syncState);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions
         /// </summary>
         public ISyncAction UpdateRemoteFileSyncAction(ILocalFileModel localFile, FileSyncStateModel syncState)
         {
-            return new UpdateRemoteFileSyncAction(_transferApiModule, _pathHelperModule, _transferModule, _syncOptions, localFile, syncState);
+            return new UpdateRemoteFileSyncAction(_transferApiModule, _pathSanitizerModule, _transferModule, _syncOptions, localFile, syncState);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions
         /// </summary>
         public ISyncAction UpdateSyncStateFileSyncAction(ILocalFileModel localFile, IRemoteFileModel remoteFile)
         {
-            return new UpdateSyncStateFileSyncAction(_pathHelperModule, localFile, remoteFile);
+            return new UpdateSyncStateFileSyncAction(_pathSanitizerModule, localFile, remoteFile);
         }
 
         public ISyncAction ResetSyncStateFileSyncAction(FileSyncStateModel syncState)
@@ -97,12 +97,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions
 
         public ISyncAction CreateLocalFolderSyncAction(IRemoteFolderModel remoteFolder)
         {
-            return new CreateLocalFolderSyncAction(_fileSystemModule, _pathHelperModule, remoteFolder);
+            return new CreateLocalFolderSyncAction(_fileSystemModule, _pathSanitizerModule, remoteFolder);
         }
 
         public ISyncAction CreateRemoteFolderSyncAction(ILocalFolderModel localFolder)
         {
-            return new CreateRemoteFolderSyncAction(_fileApiModule, _fileSystemModule, _pathHelperModule, _syncOptions, localFolder);
+            return new CreateRemoteFolderSyncAction(_fileApiModule, _fileSystemModule, _pathSanitizerModule, _syncOptions, localFolder);
         }
 
         public ISyncAction DeleteLocalFolderSyncAction(ILocalFolderModel local, FolderSyncStateModel syncState)
@@ -112,12 +112,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions
 
         public ISyncAction DeleteRemoteFolderSyncAction(IRemoteFolderModel remote, FolderSyncStateModel syncState)
         {
-            return new DeleteRemoteFolderSyncAction(_fileApiModule, _pathHelperModule, _syncOptions, remote, syncState);
+            return new DeleteRemoteFolderSyncAction(_fileApiModule, _pathSanitizerModule, _syncOptions, remote, syncState);
         }
 
         public ISyncAction UpdateSyncStateFolderSyncAction(ILocalFolderModel local, IRemoteFolderModel remote)
         {
-            return new UpdateSyncStateFolderSyncAction(_fileSystemModule, _pathHelperModule, local, remote);
+            return new UpdateSyncStateFolderSyncAction(_fileSystemModule, _pathSanitizerModule, local, remote);
         }
 
         public ISyncAction ResetSyncStateFolderSyncAction(FolderSyncStateModel syncState)

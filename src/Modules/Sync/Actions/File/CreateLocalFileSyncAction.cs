@@ -26,7 +26,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
         private readonly IFileSystemModule _fileSystemModule;
 
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         private readonly ITransferModule _transferModule;
 
@@ -42,11 +42,11 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
         public int TargetDepth => 0;
         #endregion
 
-        public CreateLocalFileSyncAction(IFileSystemModule fileSystemModule, IPathSanitizerModule pathHelperModule, ITransferModule transferModule, IRemoteFileModel remoteFile)
+        public CreateLocalFileSyncAction(IFileSystemModule fileSystemModule, IPathSanitizerModule pathSanitizerModule, ITransferModule transferModule, IRemoteFileModel remoteFile)
         {
             _fileSystemModule = fileSystemModule;
 
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
 
             _transferModule = transferModule;
 
@@ -58,7 +58,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
             cancellationToken.ThrowIfCancellationRequested();
             _logger.Info($"Begin {this}");
 
-            PathModel path = _pathHelperModule.GetPath(_remoteFile);
+            PathModel path = _pathSanitizerModule.GetPath(_remoteFile);
 
             // Parent folders are created first so the file can be created at a nested path.
             _fileSystemModule.CreateDirectoryFromFileName(path.LocalFullName, false);

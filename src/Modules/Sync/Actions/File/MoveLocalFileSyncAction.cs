@@ -23,7 +23,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly IFileSystemModule _fileSystemModule;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         #region Input
 
@@ -40,10 +40,10 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
         public int TargetDepth => 0;
         #endregion
 
-        public MoveLocalFileSyncAction(IFileSystemModule fileSystemModule, IPathSanitizerModule pathHelperModule, ILocalFileModel localFile, IRemoteFileModel remoteFile, FileSyncStateModel syncState)
+        public MoveLocalFileSyncAction(IFileSystemModule fileSystemModule, IPathSanitizerModule pathSanitizerModule, ILocalFileModel localFile, IRemoteFileModel remoteFile, FileSyncStateModel syncState)
         {
             _fileSystemModule = fileSystemModule;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
 
             _localFile = localFile;
             _remoteFile = remoteFile;
@@ -58,7 +58,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
             // The target path comes from the remote file, since the remote location is the one to
             // follow.
-            PathModel path = _pathHelperModule.GetPath(_remoteFile);
+            PathModel path = _pathSanitizerModule.GetPath(_remoteFile);
 
             try
             {

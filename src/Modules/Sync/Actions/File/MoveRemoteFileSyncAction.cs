@@ -22,7 +22,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
     {
         private static Logger _logger = LogManager.GetCurrentClassLogger();
         private readonly IFileApiModule _fileApiModule;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
         private readonly IOptions<SyncOptions> _syncOptions;
 
         #region Input
@@ -40,12 +40,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
         public int TargetDepth => 0;
         #endregion
 
-        public MoveRemoteFileSyncAction(IFileApiModule fileApiModule, IPathSanitizerModule pathHelperModule, IOptions<SyncOptions> syncOptions, ILocalFileModel localFile, IRemoteFileModel remoteFile, FileSyncStateModel syncState)
+        public MoveRemoteFileSyncAction(IFileApiModule fileApiModule, IPathSanitizerModule pathSanitizerModule, IOptions<SyncOptions> syncOptions, ILocalFileModel localFile, IRemoteFileModel remoteFile, FileSyncStateModel syncState)
         {
             _fileApiModule = fileApiModule;
             _syncOptions = syncOptions;
 
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
 
             _localFile = localFile;
             _remoteFile = remoteFile;
@@ -60,7 +60,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
             // The target path comes from the local file, as the local location is the one to
             // follow.
-            PathModel path = _pathHelperModule.GetPath(_localFile);
+            PathModel path = _pathSanitizerModule.GetPath(_localFile);
             MoveFileResponseModel moveFileResponse = await _fileApiModule.MoveFile(_syncOptions.Value.DriveId, _remoteFile.Id, path.PathSegments);
 
             // The cache is refreshed from the server's reply to the move, not from the file model

@@ -22,7 +22,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         private readonly ITransferModule _transferModule;
 
@@ -45,7 +45,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
         #region Constructors
 
         public UpdateLocalFileSyncAction(
-            IPathSanitizerModule pathHelperModule,
+            IPathSanitizerModule pathSanitizerModule,
             ITransferModule transferModule,
             IFileSystemModule fileSystemModule,
             IRemoteFileModel remoteFile,
@@ -53,7 +53,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
             FileSyncStateModel syncState
         )
         {
-            this._pathHelperModule = pathHelperModule;
+            this._pathSanitizerModule = pathSanitizerModule;
             this._transferModule = transferModule;
             this._fileSystemModule = fileSystemModule;
             this._remoteFile = remoteFile;
@@ -104,7 +104,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
             ILocalFileModel localFile = this._fileSystemModule.GetFileModel(this._localFile.FullName);
             await fileSystemContext.Update(localFile.FullName);
 
-            var relativePath = this._pathHelperModule.GetPath(this._localFile);
+            var relativePath = this._pathSanitizerModule.GetPath(this._localFile);
 
             if(this._syncState == null)
             {

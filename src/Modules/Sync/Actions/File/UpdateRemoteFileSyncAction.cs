@@ -28,7 +28,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
         private readonly ITransferApiModule _transferApiModule;
 
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         private readonly ITransferModule _transferModule;
 
@@ -49,7 +49,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
         public UpdateRemoteFileSyncAction(
             ITransferApiModule transferApiModule,
-            IPathSanitizerModule pathHelperModule,
+            IPathSanitizerModule pathSanitizerModule,
             ITransferModule transferModule,
             IOptions<SyncOptions> syncOptions,
             ILocalFileModel localFile,
@@ -57,7 +57,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
         )
         {
             this._transferApiModule = transferApiModule;
-            this._pathHelperModule = pathHelperModule;
+            this._pathSanitizerModule = pathSanitizerModule;
             this._transferModule = transferModule;
             this._syncOptions = syncOptions;
             this._localFile = localFile;
@@ -103,7 +103,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
                 syncStateContext.Add(this._syncState);
             }
 
-            var relativePath = this._pathHelperModule.GetPath(this._localFile);
+            var relativePath = this._pathSanitizerModule.GetPath(this._localFile);
 
             this._syncState.Name = relativePath.RelativePath;
             this._syncState.Local_Id = this._localFile.Id;

@@ -18,7 +18,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         private ILocalFileModel _localFile;
 
@@ -35,12 +35,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
         #region Constructors
 
         public UpdateSyncStateFileSyncAction(
-            IPathSanitizerModule pathHelperModule,
+            IPathSanitizerModule pathSanitizerModule,
             ILocalFileModel localFile, 
             IRemoteFileModel remoteFile
         )
         {
-            this._pathHelperModule = pathHelperModule;
+            this._pathSanitizerModule = pathSanitizerModule;
             this._localFile = localFile;
             this._remoteFile = remoteFile;
 
@@ -64,9 +64,9 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
 
             _logger.Info($"Begin {this}");
 
-            var relativePath = this._pathHelperModule.GetPath(this._remoteFile);
+            var relativePath = this._pathSanitizerModule.GetPath(this._remoteFile);
 
-            var artifical = new FileSyncStateModel
+            var syncState = new FileSyncStateModel
             {
                 Id = Guid.NewGuid(),
                 Name = relativePath.RelativePath,
@@ -76,7 +76,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.File
                 Remote_SyncTimeUtc = this._remoteFile.LastUpdatedUTC,
                 Remote_FileVersionId = this._remoteFile.ActiveVersionId
             };
-            syncStateContext.Add(artifical);
+            syncStateContext.Add(syncState);
 
             _logger.Debug($"End {this}");
 

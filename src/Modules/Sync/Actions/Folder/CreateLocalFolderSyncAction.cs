@@ -22,7 +22,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly IFileSystemModule _fileSystemModule;
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         private IRemoteFolderModel _remoteFolder;
 
@@ -34,10 +34,10 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
         public int TargetDepth { get { return _remoteFolder.Path.Length; } }
 
         public CreateLocalFolderSyncAction(IFileSystemModule fileSystemModule,
-            IPathSanitizerModule pathHelperModule, IRemoteFolderModel remoteFolder)
+            IPathSanitizerModule pathSanitizerModule, IRemoteFolderModel remoteFolder)
         {
             _fileSystemModule = fileSystemModule;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
 
             _remoteFolder = remoteFolder;
         }
@@ -51,7 +51,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
 
             _logger.Info($"Begin {this}");
 
-            PathModel path = _pathHelperModule.GetPath(_remoteFolder);
+            PathModel path = _pathSanitizerModule.GetPath(_remoteFolder);
 
             // The file-system context is updated before the id is read, so the new folder is known
             // to it.

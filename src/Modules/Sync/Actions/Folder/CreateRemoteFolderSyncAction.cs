@@ -27,8 +27,8 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
 
         private readonly IFileApiModule _fileApiModule;
         private readonly IFileSystemModule _fileSystemModule;
-        private readonly IPathSanitizerModule _pathHelperModule;
-        private readonly IOptions<SyncOptions> _snycOptions;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
+        private readonly IOptions<SyncOptions> _syncOptions;
 
         private ILocalFolderModel _localFolder;
 
@@ -40,12 +40,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
         public int TargetDepth { get { return _localFolder.FullName.Split(_fileSystemModule.DirectorySeparatorChars).Length; } }
 
         public CreateRemoteFolderSyncAction(IFileApiModule fileApiModule, IFileSystemModule fileSystemModule,
-            IPathSanitizerModule pathHelperModule, IOptions<SyncOptions> snycOptions, ILocalFolderModel localFolder)
+            IPathSanitizerModule pathSanitizerModule, IOptions<SyncOptions> syncOptions, ILocalFolderModel localFolder)
         {
             _fileApiModule = fileApiModule;
             _fileSystemModule = fileSystemModule;
-            _pathHelperModule = pathHelperModule;
-            _snycOptions = snycOptions;
+            _pathSanitizerModule = pathSanitizerModule;
+            _syncOptions = syncOptions;
 
             _localFolder = localFolder;
         }
@@ -59,10 +59,10 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
 
             _logger.Info($"Begin {this}");
 
-            PathModel path = _pathHelperModule.GetPath(_localFolder);
+            PathModel path = _pathSanitizerModule.GetPath(_localFolder);
             // The remote context is updated with the server's response so later actions see the
             // new folder without a new listing.
-            var response = await _fileApiModule.CreateFolder(_snycOptions.Value.DriveId, path.PathSegments);
+            var response = await _fileApiModule.CreateFolder(_syncOptions.Value.DriveId, path.PathSegments);
             await remoteDriveContext.Update(new ImmutableRemoteFolderModel(response.Browse, true));
 
             // The local id is read again from the sanitized path, not taken from the model.

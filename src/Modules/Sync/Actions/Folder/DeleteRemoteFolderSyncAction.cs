@@ -24,7 +24,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private IFileApiModule _fileApiModule;
-        private IPathSanitizerModule _pathHelperModule;
+        private IPathSanitizerModule _pathSanitizerModule;
         private IOptions<SyncOptions> _syncOptions;
 
         #region Input
@@ -46,13 +46,13 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
 
         public DeleteRemoteFolderSyncAction(
             IFileApiModule fileApiModule,
-            IPathSanitizerModule pathHelperModule,
+            IPathSanitizerModule pathSanitizerModule,
             IOptions<SyncOptions> syncOptions,
             IRemoteFolderModel remoteFolder,
             FolderSyncStateModel syncState)
         {
             _fileApiModule = fileApiModule;
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
             _syncOptions = syncOptions;
 
             _remoteFolder = remoteFolder;
@@ -64,7 +64,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
             cancellationToken.ThrowIfCancellationRequested();
             _logger.Info($"Begin {this}");
 
-            PathModel path = _pathHelperModule.GetPath(_remoteFolder);
+            PathModel path = _pathSanitizerModule.GetPath(_remoteFolder);
             // If the server call throws, the state and the cached drive are left untouched, so the
             // link survives for a retry.
             await _fileApiModule.DeleteFolder(_syncOptions.Value.DriveId, _remoteFolder.Id, path.PathSegments);

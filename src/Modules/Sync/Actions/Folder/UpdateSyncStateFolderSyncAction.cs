@@ -24,7 +24,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
 
         private readonly IFileSystemModule _fileSystemModule;
 
-        private readonly IPathSanitizerModule _pathHelperModule;
+        private readonly IPathSanitizerModule _pathSanitizerModule;
 
         #region Input
 
@@ -35,13 +35,13 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
 
         public UpdateSyncStateFolderSyncAction(
             IFileSystemModule fileSystemModule,
-            IPathSanitizerModule pathHelperModule,
+            IPathSanitizerModule pathSanitizerModule,
             ILocalFolderModel localFolder,
             IRemoteFolderModel remoteFolder)
         {
             _fileSystemModule = fileSystemModule;
 
-            _pathHelperModule = pathHelperModule;
+            _pathSanitizerModule = pathSanitizerModule;
 
             _localFolder = localFolder;
             _remoteFolder = remoteFolder;
@@ -63,7 +63,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
             // runs.
             string localId = _fileSystemModule.GetDirectoryId(new DirectoryInfo(_localFolder.FullName));
 
-            PathModel path = _pathHelperModule.GetPath(_localFolder.FullName);
+            PathModel path = _pathSanitizerModule.GetPath(_localFolder.FullName);
 
             // Each link gets a fresh Guid; the name is the path relative to the sync root, taken
             // from the local full path.
