@@ -70,9 +70,7 @@ namespace Lorvotia.Client.DesktopSync.Core
             LogManager.GetCurrentClassLogger().Info("Logger configured");
             #endregion
 
-            IServiceProvider serviceProvider = GetServiceCollection().BuildServiceProvider();
-           
-            return serviceProvider;
+            return GetServiceCollection().BuildServiceProvider();
         }
 
         public ServiceCollection GetServiceCollection()

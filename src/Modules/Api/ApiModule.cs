@@ -157,8 +157,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api
             {
                 if (retries <= 0) { throw; }
                 _rotationToken = null;
-                var result = await Request<TResponse>(url, method, model, cancellationToken, retries: retries - 1);
-                return result;
+                return await Request<TResponse>(url, method, model, cancellationToken, retries: retries - 1);
             }
         }
 

@@ -102,13 +102,11 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.PathSanitizer
 
             string relativeFullPath = relativeFullPathBuilder.ToString();
 
-            var pathModel = new PathModel(
+            return new PathModel(
                     relativeFullPath,
                     $@"{this._syncOptions.Value.RootFolder}{separator}{relativeFullPathBuilder}",
                     pathSegments
                 );
-
-            return pathModel;
         }
 
         public string GetNewTempPath()
@@ -146,8 +144,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.PathSanitizer
 
         private string[] GetPathSegments(string path)
         {
-            var segments = path.Split(this._fileSystemModule.DirectorySeparatorChars);
-            return segments;
+            return path.Split(this._fileSystemModule.DirectorySeparatorChars);
         }
         #endregion
     }

@@ -54,7 +54,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
         /// </summary>
         public async Task Download(DownloadQueueModel download, CancellationToken cancellationToken)
         {
-            String tempPath = _pathSanitizerModule.GetNewTempPath();
+            string tempPath = _pathSanitizerModule.GetNewTempPath();
             _logger.Info($"Begin {nameof(Download)} {download}");
 
             try
@@ -79,8 +79,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Transfer
 
                     // The server hands back temporary credentials for the one object holding this
                     // version.
-                    Task<FileDownloadResponseModel> fileDownloadTask = _transferApiModule.FileDownload(_syncOptions.Value.DriveId, download.Remote.ActiveVersionId, cts.Token);
-                    FileDownloadResponseModel fileDownload = await fileDownloadTask;
+                    FileDownloadResponseModel fileDownload = await _transferApiModule.FileDownload(_syncOptions.Value.DriveId, download.Remote.ActiveVersionId, cts.Token);
 
                     await _s3Module.Download(tempPath, fileDownload.Bucket, fileDownload.ObjectKey, fileDownload.AccessKeyId, fileDownload.SecretAccessKey, fileDownload.SessionToken, fileDownload.AWSRegion, (e) =>
                     {
