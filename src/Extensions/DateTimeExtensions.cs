@@ -5,12 +5,6 @@ namespace Lorvotia.Client.DesktopSync.Core.Extensions
     public static class DateTimeExtensions
     {
         /// <summary>
-        /// The Unix epoch in UTC, used by both conversions below.
-        /// </summary>
-        private static DateTime _unixStart
-            = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
-        /// <summary>
         /// Convert date time to unix time
         /// which is represented as seconds since January 1, 1970.
         /// </summary>
@@ -20,13 +14,13 @@ namespace Lorvotia.Client.DesktopSync.Core.Extensions
         /// </param>
         public static uint ToUnixTimestamp(this DateTime dateTime)
             => (uint)dateTime.ToUniversalTime()
-            .Subtract(_unixStart)
+            .Subtract(DateTime.UnixEpoch)
             .TotalSeconds;
 
         /// <summary>
-        /// The result has DateTimeKind.Utc because the epoch does.
+        /// The result has DateTimeKind.Utc because DateTime.UnixEpoch does.
         /// </summary>
         public static DateTime ToDateTimeUtc(this uint unixTimestamp)
-            => _unixStart.AddSeconds(unixTimestamp);
+            => DateTime.UnixEpoch.AddSeconds(unixTimestamp);
     }
 }

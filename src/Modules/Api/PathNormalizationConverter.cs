@@ -22,13 +22,13 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api
             var value = reader.Value as string;
             // Any token that is not a string, including JSON null, reads as null.
             if (value == null) { return null; }
-            return value.Normalize(Lorvotia.Client.DesktopSync.Core.GlobalConfiguration.Instance.DriveOptions.LocalPathNormalizationForm);
+            return value.Normalize(GlobalConfiguration.Instance.DriveOptions.LocalPathNormalizationForm);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            if (value is string) { WriteJson(writer, value as string); return; }
-            if (value is string[]) { WriteJson(writer, value as string[], serializer); return; }
+            if (value is string text) { WriteJson(writer, text); return; }
+            if (value is string[] segments) { WriteJson(writer, segments, serializer); return; }
             // Only string and string[] values are handled, matching CanConvert.
             throw new NotSupportedException();
         }
@@ -36,12 +36,12 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api
         private void WriteJson(JsonWriter writer, string[] value, JsonSerializer serializer)
         {
             // Arrays go through the serializer so each element is written as a JSON string.
-            serializer.Serialize(writer, value?.Normalize(Lorvotia.Client.DesktopSync.Core.GlobalConfiguration.Instance.DriveOptions.RemotePathNormalizationForm));
+            serializer.Serialize(writer, value?.Normalize(GlobalConfiguration.Instance.DriveOptions.RemotePathNormalizationForm));
         }
 
         private void WriteJson(JsonWriter writer, string value)
         {
-            writer.WriteValue(value?.Normalize(Lorvotia.Client.DesktopSync.Core.GlobalConfiguration.Instance.DriveOptions.RemotePathNormalizationForm));
+            writer.WriteValue(value?.Normalize(GlobalConfiguration.Instance.DriveOptions.RemotePathNormalizationForm));
         }
     }
 }

@@ -95,7 +95,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
         /// Catches errors thrown by the file system watcher and resets the snapshot.
         /// </summary>
         /// <param name="obj"></param>
-        private void Watcher_OnError(System.IO.ErrorEventArgs obj)
+        private void Watcher_OnError(ErrorEventArgs obj)
         {
             _logger.Error(obj?.GetException(), nameof(Watcher_OnError));
             ResetSnapshot();
@@ -373,7 +373,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
                 }
 
                 UpdateAlias(directoryInfo.FullName, builder);
-                builder.Add(new ImmutableLocalFolderModel(directoryInfo.FullName, _fileSystemModule.IsValidRelativePath((IFileSystemInfo)directoryInfo) && !_fileSystemModule.IsHiddenOrTemporary(directoryInfo)));
+                builder.Add(new ImmutableLocalFolderModel(directoryInfo.FullName, _fileSystemModule.IsValidRelativePath(directoryInfo) && !_fileSystemModule.IsHiddenOrTemporary(directoryInfo)));
                 UpdateEntityCount(directoryInfo.Parent.FullName, 1, builder);
 
             }
@@ -409,7 +409,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
         {
             RemoveAlias(file.FullName, builder);
 
-            ((IDictionary<string, ILocalFileModel>)builder.FilesByName).Remove(file.FullName, out ILocalFileModel byNameResult);
+            builder.FilesByName.Remove(file.FullName, out ILocalFileModel byNameResult);
             if (byNameResult != null)
             {
                 builder.FilesById.Remove(byNameResult.Id);
@@ -417,7 +417,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
                 UpdateEntityCount(_fileSystemModule.GetDirectoryName(byNameResult.FullName), -1, builder);
             }
 
-            ((IDictionary<string, ILocalFileModel>)builder.FilesById).Remove(file.Id, out ILocalFileModel byIdResult);
+            builder.FilesById.Remove(file.Id, out ILocalFileModel byIdResult);
             if (byIdResult != null)
             {
                 builder.FilesByName.Remove(byIdResult.FullName);
@@ -474,7 +474,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
                 {
                     RemoveAlias(childEntry, builder);
                     UpdateEntityCount(_fileSystemModule.GetDirectoryName(childEntry), -1, builder);
-                    ((IDictionary<string, ImmutableLocalFolderModel>)builder.FoldersByName).Remove(childEntry, out ImmutableLocalFolderModel folderInfo);
+                    builder.FoldersByName.Remove(childEntry, out ImmutableLocalFolderModel folderInfo);
                     builder.Folders.Remove(folderInfo);
                 }
             }
@@ -530,7 +530,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
             }
 
             // Folder models are immutable, so the updated copy replaces the old entry.
-            builder.RemoveFolder(directoryFullName, out var result);
+            builder.RemoveFolder(directoryFullName, out _);
             builder.Add(folderInfoBuilder.ToImmutable());
         }
 

@@ -75,7 +75,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model
 			// The first entry of the upload path is dropped and the file name appended, so Path
 			// holds folder names below that first entry plus the file name; for a path of three
 			// folders A, B, C and file f.txt, Path is B, C, f.txt.
-			Path = ((IEnumerable<UploadFolderModel>)finishUploadResponse.Path)
+			Path = finishUploadResponse.Path
 				.Skip(1)
 				.Select(p => p.Name)
 				.Concat(new[] {finishUploadResponse.FileName})
@@ -83,7 +83,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model
 			PathHash = Path.GetValuesHash();
 			// Unlike Path, FolderIds keeps every folder of the upload path, including the first
 			// one skipped above.
-			FolderIds = ((IEnumerable<UploadFolderModel>)finishUploadResponse.Path)
+			FolderIds = finishUploadResponse.Path
 				.Select(p => p.Id)
 				.ToImmutableHashSet();
 			// The last folder of the upload path is the file's parent.
