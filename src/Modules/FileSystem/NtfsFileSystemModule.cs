@@ -5,6 +5,7 @@ using System.Text;
 using System;
 using System.Threading.Tasks;
 using Lorvotia.Client.DesktopSync.Core.Configuration;
+using Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Model;
 using Microsoft.Extensions.Options;
 
 namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
@@ -23,7 +24,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
             return GetFileId(file.FullName, 40);
         }
 
-        public override string GetFileId(Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Model.IFileInfo file)
+        public override string GetFileId(IFileInfo file)
         {
             return GetFileId(file.FullName, 40);
         }
@@ -62,8 +63,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
                     Interop.GetFileInformationByHandle(fileStream.SafeFileHandle, out fi);
                     // The 64-bit index is built from two 32-bit halves, e.g. high 1 and low 5 give
                     // 4294967301.
-                    var fileIndex = ((((ulong)fi.FileIndexHigh) << 32) + fi.FileIndexLow).ToString();
-                    return fileIndex;
+                    return ((((ulong)fi.FileIndexHigh) << 32) + fi.FileIndexLow).ToString();
                 }
             }
             catch (DirectoryNotFoundException)

@@ -3,6 +3,7 @@ using System.IO;
 using Microsoft.Extensions.Options;
 using Mono.Unix;
 using Lorvotia.Client.DesktopSync.Core.Configuration;
+using Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Model;
 
 namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
 {
@@ -28,7 +29,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem
             }
         }
 
-        public override string GetFileId(Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Model.IFileInfo file)
+        public override string GetFileId(IFileInfo file)
         {
             try
             {

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.File;
@@ -11,6 +12,6 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync
         /// Runs a sync against one remote drive and one local file system; frequency is passed in
         /// alongside the cancellation token, which is the caller's means of stopping it.
         /// </summary>
-        Task Sync(IRemoteDriveContext remoteDriveContext, IFileSystemContext fileSystemContext, System.TimeSpan frequency, CancellationToken cancellationToken);
+        Task Sync(IRemoteDriveContext remoteDriveContext, IFileSystemContext fileSystemContext, TimeSpan frequency, CancellationToken cancellationToken);
     }
 }

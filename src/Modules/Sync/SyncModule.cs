@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
+using NLog;
 using Lorvotia.Client.DesktopSync.Core.Configuration;
 using Lorvotia.Client.DesktopSync.Core.Exceptions;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.File;
@@ -35,7 +36,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync
         private readonly ITransferModule _transferModule;
         private readonly IOptions<SyncOptions> _syncOptions;
 
-        private static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
+        private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         public SyncModule(IFileApiModule fileApiModule,
             IS3Module s3Module,

@@ -28,6 +28,6 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.SyncState
         /// Opens sync state for one drive stored under the given directory; each driveId has its
         /// own context.
         /// </summary>
-        ISyncStateContext Create(string directory, System.Guid driveId);
+        ISyncStateContext Create(string directory, Guid driveId);
     }
 }

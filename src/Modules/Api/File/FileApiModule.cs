@@ -1,5 +1,6 @@
 using NLog;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
@@ -59,8 +60,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
             _logger.Trace($"{nameof(BrowseFile)}. {nameof(driveId)}:{driveId}, {nameof(fileId)}:{fileId}");
             try
             {
-                var response = await _apiModule.Get<BrowseFileResponseModel>(GetPath($"file/{driveId}/{fileId}"), cancellationToken);
-                return response;
+                return await _apiModule.Get<BrowseFileResponseModel>(GetPath($"file/{driveId}/{fileId}"), cancellationToken);
             }
             catch (RequestFailedException e) when (e.StatusCode == HttpStatusCode.NotFound)
             {
@@ -84,7 +84,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
                     ActiveFileVersionId = expectedActiveFileVersionId
                 }
             };
-            await _apiModule.Post(GetPath($"file/delete"), requestModel, cancellationToken);
+            await _apiModule.Post(GetPath("file/delete"), requestModel, cancellationToken);
         }
 
         /// <summary>
@@ -103,8 +103,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
                 Path = path,
                 Browse = true
             };
-            var response = await _apiModule.Post<MoveFileResponseModel>(GetPath($"file/move"), requestModel, cancellationToken);
-            return response;
+            return await _apiModule.Post<MoveFileResponseModel>(GetPath("file/move"), requestModel, cancellationToken);
         }
 
         /// <summary>
@@ -119,11 +118,11 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
                 FolderId = folderId,
                 Expectation = new DeleteFolderExpectationModel
                 {
-                    Files = new System.Collections.Generic.List<DeleteFileExpectationModel>()
+                    Files = new List<DeleteFileExpectationModel>()
                 },
             };
 
-            await _apiModule.Post(GetPath($"folder/delete"), requestModel, cancellationToken);
+            await _apiModule.Post(GetPath("folder/delete"), requestModel, cancellationToken);
         }
 
         /// <summary>
@@ -164,8 +163,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
                 Browse = true,
                 StrictNaming = true
             };
-            var response = await _apiModule.Post<CreateFolderResponseModel>(GetPath("folder"), requestModel, cancellationToken);
-            return response;
+            return await _apiModule.Post<CreateFolderResponseModel>(GetPath("folder"), requestModel, cancellationToken);
         }
 
         private string GetPath(string path) => $"/file/v1/{path.TrimStart('/')}";

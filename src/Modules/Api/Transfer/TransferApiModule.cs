@@ -1,5 +1,6 @@
 using NLog;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Lorvotia.Client.DesktopSync.Core.Modules.Api.Transfer.Model;
 
@@ -73,7 +74,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.Transfer
         /// <summary>
         /// Fetches temporary credentials and the object location for downloading one file version.
         /// </summary>
-        public async Task<FileDownloadResponseModel> FileDownload(Guid driveId, Guid fileVersionId, System.Threading.CancellationToken cancellationToken)
+        public async Task<FileDownloadResponseModel> FileDownload(Guid driveId, Guid fileVersionId, CancellationToken cancellationToken)
         {
             _logger.Trace($"Begin {nameof(TransferApiModule)}.{nameof(FileDownload)} {nameof(driveId)}:{driveId}, {nameof(fileVersionId)}:{fileVersionId}");
             var response = await _apiModule.Get<FileDownloadResponseModel>(GetPath($"/filedownload/{driveId}/{fileVersionId}"), cancellationToken);

@@ -7,7 +7,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Model
         string FullName { get; }
         /// <summary>
         /// Unique ID of the file on the host's file system.
-        /// <see cref="FileSystemModule.GetFileId(FileInfo)"/>
+        /// <see cref="IFileSystemModule.GetFileId(System.IO.FileInfo)"/>
         /// </summary>
         string Id { get; }
 

@@ -37,7 +37,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.ActionSource
         {
             // All three missing leaves nothing to compare, so this is treated as a caller error.
             if(SyncState == null && Local == null && Remote == null)
-                throw new System.ArgumentException();
+                throw new ArgumentException();
 
             // Only a stored state is left, so both sides are gone and the state record is the only
             // thing to clear.

@@ -32,7 +32,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.ActionSource
         public IEnumerable<ISyncAction> GetSyncActions()
         {
             if(SyncState == null && Local == null && Remote == null)
-                throw new System.ArgumentException();
+                throw new ArgumentException();
             
             // see documentation/folder_sync_cases.xlsx
             if(SyncState == null)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Immutable;
 using Lorvotia.Client.DesktopSync.Core.Extensions;
 
@@ -43,7 +44,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File.Model
         /// EntityCount always starts at 0.
         /// </summary>
         public ImmutableRemoteFolderModel(BrowseFolderModel browseFolderModel,
-            string[] path, System.Collections.Generic.IEnumerable<Guid> folderIds,
+            string[] path, IEnumerable<Guid> folderIds,
             Guid parentFolderId, bool syncValid)
         : this(
             browseFolderModel.Id,

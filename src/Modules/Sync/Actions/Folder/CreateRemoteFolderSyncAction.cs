@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -66,7 +67,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Sync.Actions.Folder
             await remoteDriveContext.Update(new ImmutableRemoteFolderModel(response.Browse, true));
 
             // The local id is read again from the sanitized path, not taken from the model.
-            var localFolderId = _fileSystemModule.GetDirectoryId(new System.IO.DirectoryInfo(path.LocalFullName));
+            var localFolderId = _fileSystemModule.GetDirectoryId(new DirectoryInfo(path.LocalFullName));
 
             var syncStateModel = new FolderSyncStateModel
             {
