@@ -7,7 +7,6 @@ using Microsoft.Extensions.Options;
 using NLog;
 using Lorvotia.Client.DesktopSync.Core.Configuration;
 using Lorvotia.Client.DesktopSync.Core.Modules.FileSystem.Model;
-using Exception = System.Exception;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Collections.Generic;
