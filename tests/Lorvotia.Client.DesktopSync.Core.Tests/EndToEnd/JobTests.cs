@@ -123,14 +123,21 @@ namespace Lorvotia.Client.DesktopSync.Core.Tests.EndToEnd
                 Directory.CreateDirectory(a.PathOf("delete/byB"));
                 File.WriteAllText(a.PathOf("delete/byA/a.txt"), "a");
                 File.WriteAllText(a.PathOf("delete/byB/b.txt"), "b");
+                Client.WaitFor(() => b.Log.Contains("Building new remote drive snapshot"), "the other client's snapshot");
+                Directory.CreateDirectory(a.PathOf("delete/tree/mid/low"));
+                var tree = new[] { "delete/tree/t.txt", "delete/tree/mid/m.txt", "delete/tree/mid/low/l.txt" };
+                foreach (var file in tree)
+                    File.WriteAllText(a.PathOf(file), file);
                 Client.WaitFor(() => a.FileState("delete/byA/a.txt") != null && a.FileState("delete/byB/b.txt") != null, "the uploads");
-                Client.WaitFor(() => b.Downloaded("delete/byA/a.txt") && b.Downloaded("delete/byB/b.txt"), "the downloads");
+                Client.WaitFor(() => b.Downloaded("delete/byA/a.txt") && b.Downloaded("delete/byB/b.txt") && tree.All(b.Downloaded), "the downloads");
 
                 Directory.Delete(a.PathOf("delete/byA"), true);
                 Directory.Delete(b.PathOf("delete/byB"), true);
+                Directory.Delete(b.PathOf("delete/tree"), true);
 
                 Client.WaitFor(() => !Directory.Exists(b.PathOf("delete/byA")), "the local delete on the other client");
                 Client.WaitFor(() => !Directory.Exists(a.PathOf("delete/byB")), "the remote delete locally");
+                Client.WaitFor(() => !Directory.Exists(a.PathOf("delete/tree")), "the nested folders' remote delete locally");
                 Assert.True(Directory.Exists(a.PathOf("delete")) && Directory.Exists(b.PathOf("delete")));
             }
         }

@@ -85,7 +85,10 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
             {
                 builder.FoldersById.TryGetValue(folder.Id, out IRemoteFolderModel cached);
                 UpdateEntityCount(cached?.ParentFolderId, folder.ParentFolderId, builder);
-                builder.FoldersById[folder.Id] = folder;
+                // The count is kept by the child updates, so a folder new to the snapshot starts at 0.
+                var folderBuilder = folder.ToBuilder();
+                folderBuilder.EntityCount = cached?.EntityCount ?? 0;
+                builder.FoldersById[folder.Id] = folderBuilder.ToImmutable();
             });
         }
 
@@ -176,9 +179,7 @@ namespace Lorvotia.Client.DesktopSync.Core.Modules.Api.File
                     return;
                 }
                 var path = response.Breadcrumbs.GetPath(response.Folder.Name);
-                var folder = new ImmutableRemoteFolderModel(response, _fileSystemModule.IsValidRelativePath(path)).ToBuilder();
-                folder.EntityCount = (response.Folders?.Length ?? 0) + (response.Files?.Length ?? 0);
-                await Update(folder.ToImmutable());
+                await Update(new ImmutableRemoteFolderModel(response, _fileSystemModule.IsValidRelativePath(path)));
             }
         }
 
